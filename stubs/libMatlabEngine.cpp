@@ -68,6 +68,17 @@ uint64_t connect(std::shared_ptr<Session> s, bool started) {
     return id;
 }
 
+// The started sessions that are shared and still running; the caller holds g_lock.
+std::vector<std::shared_ptr<Session>> sharedSessions() {
+    std::vector<std::shared_ptr<Session>> shared;
+    for (auto& c : g_connections) {
+        auto& s = c.second.session;
+        std::lock_guard<std::mutex> l(s->m);
+        if (c.second.started && s->running && !s->sharedName.empty()) shared.push_back(s);
+    }
+    return shared;
+}
+
 std::u16string text(const Array& a) {
     if (a.isChar) return a.text;
     std::ostringstream out;
@@ -200,11 +211,7 @@ EXPORT uint64_t cpp_engine_create_out_of_process_matlab(const char16_t** options
 EXPORT uint64_t cpp_engine_find_shared_matlab(char16_t*** names) {
     std::lock_guard<std::mutex> l(g_lock);
     std::vector<std::u16string> found;
-    for (auto& c : g_connections) {
-        Session& s = *c.second.session;
-        std::lock_guard<std::mutex> sl(s.m);
-        if (c.second.started && s.running && !s.sharedName.empty()) found.push_back(s.sharedName);
-    }
+    for (auto& s : sharedSessions()) found.push_back(s->sharedName);
     *names = static_cast<char16_t**>(malloc(sizeof(char16_t*) * (found.size() + 1)));
     for (size_t i = 0; i < found.size(); i++) {
         size_t bytes = (found[i].size() + 1) * sizeof(char16_t);
@@ -221,10 +228,8 @@ EXPORT void cpp_engine_destroy_names(char16_t** names, uint64_t size) {
 
 EXPORT uint64_t cpp_engine_attach_shared_matlab(const char16_t* name, bool* errFlag) {
     std::lock_guard<std::mutex> l(g_lock);
-    for (auto& c : g_connections) {
-        auto s = c.second.session;
-        std::lock_guard<std::mutex> sl(s->m);
-        if (c.second.started && s->running && s->sharedName == name) {
+    for (auto& s : sharedSessions()) {
+        if (s->sharedName == name) {
             *errFlag = false;
             return connect(s, false);
         }
