@@ -11,6 +11,12 @@ using Xunit;
 
 public class EngineTests
 {
+    // Like a UI thread blocked on a task: what is posted to it never runs.
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) { }
+    }
+
     [Fact]
     public async Task StartsWithAndWithoutOptions()
     {
@@ -52,6 +58,14 @@ public class EngineTests
             Assert.Equal(3d, connected.Workspace["v"]);
         }
         Assert.Equal(name, Assert.Single(MATLABEngine.FindMATLAB()));
+
+        // A caller that blocks on the task from a context that runs no posts still gets the engine.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+        var fromBlockedContext = MATLABEngine.ConnectMATLABAsync(name);
+        SynchronizationContext.SetSynchronizationContext(context);
+        Assert.True(fromBlockedContext.Wait(TimeSpan.FromSeconds(5)));
+        fromBlockedContext.Result.Dispose();
 
         var e = Assert.Throws<MATLABNotAvailableException>(() => MATLABEngine.ConnectMATLAB(name.ToLowerInvariant()));
         Assert.Contains(name, e.Message);

@@ -209,9 +209,8 @@ namespace MathWorks.MATLAB.Engine.Impl
                 return ConnectMATLAB(name);
             };
 
-            // As in FindMATLABAsync, the token isn't passed on and only the check above observes
-            // it.
-            return await AsyncHelpers.MakeAsyncInternal(fcn);
+            return await AsyncHelpers.WithInterruptInternal(AsyncHelpers.MakeAsyncInternal(fcn), cancelToken)
+                .ConfigureAwait(false);
         }
     }
 }
