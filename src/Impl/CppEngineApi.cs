@@ -174,12 +174,12 @@ namespace MathWorks.MATLAB.Engine.Impl
             if (cancelToken.IsCancellationRequested)
                 return Task.FromCanceled<ArrayImplHandle[]>(cancelToken);
 
-            IntPtr p = Marshal.AllocHGlobal(args.Length * IntPtr.Size);
+            IntPtr unmanagedArgs = Marshal.AllocHGlobal(args.Length * IntPtr.Size);
 
             for (int i = 0; i < args.Length; i++)
             {
                 // The raw handle values are written without adding references to the SafeHandles.
-                Marshal.WriteIntPtr(p, i * IntPtr.Size, args[i].DangerousGetHandle());
+                Marshal.WriteIntPtr(unmanagedArgs, i * IntPtr.Size, args[i].DangerousGetHandle());
             }
 
             // The builder receives the native destroy and cancel functions, so the task it builds
@@ -196,7 +196,7 @@ namespace MathWorks.MATLAB.Engine.Impl
                     functionName,
                     (UInt64)outputCount,
                     outputCount == 1,
-                    p,
+                    unmanagedArgs,
                     (UInt64)args.Length, 
                     builder.SuccessCallback, 
                     builder.ExceptionCallback,
@@ -212,7 +212,7 @@ namespace MathWorks.MATLAB.Engine.Impl
 
             // The argument pointer block is freed as soon as the native call returns, so the
             // library can read it only during the call.
-            Marshal.FreeHGlobal(p);
+            Marshal.FreeHGlobal(unmanagedArgs);
 
             return builder.Task;
         }
