@@ -220,8 +220,7 @@ namespace MathWorks.MATLAB.Engine.Impl
         // Reports .NET as the client language to the native library.
         public static void SetClientLanguage() 
         {
-            string NetClientName = ".NET";
-            cpp_engine_set_client_language(NetClientName);
+            cpp_engine_set_client_language(".NET");
         }
         
     }
