@@ -242,7 +242,7 @@ namespace MathWorks.MATLAB.Engine
         public static Task<string[]> FindMATLABAsync(CancellationToken cancelToken)
         {
             // The token is checked once, before the lookup is scheduled. The factory doesn't pass
-            // it on to the lookup work, unlike the start and unnamed connect forms.
+            // it on to the lookup work, unlike the start and connect forms.
             return MATLABEngineFactory.Default.FindMATLABAsync(cancelToken);
         }
         /// <summary>
@@ -373,9 +373,8 @@ namespace MathWorks.MATLAB.Engine
             string name, 
             CancellationToken cancelToken)
         {
-            // As with FindMATLABAsync, the token is checked only before the connect is scheduled
-            // and is not passed on to the work. The checks run in this order: termination,
-            // cancellation, then null name.
+            // The checks run in this order: termination, cancellation, then null name. The token
+            // then goes with the work to WithInterruptInternal, as in the unnamed form.
             return MATLABEngineFactory.Default.ConnectMATLABAsync(name, cancelToken);
         }        
     }
